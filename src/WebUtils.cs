@@ -303,7 +303,7 @@ namespace ManagedAPINS
                 ExtendedWebClient wc = new ExtendedWebClient(uploadSettings.withProxy);
                 byte[] res = wc.UploadFile(request.upload_url, request.file_path);
                 wc.Dispose();
-                return string.Join<byte>("", res);
+                return Encoding.UTF8.GetString(res);
             });
         }
 

@@ -53,4 +53,29 @@ namespace ManagedAPINS.ManagedAPIResponses
     {
         public string[] files_in_dir { get; set; }
     }
+
+    public class networkActionStatus
+    {
+        public bool ok { get; set; }
+        public webResponseStatus response { get; set; }
+        public string responseString { get; set; }
+        public int MAX_ATTEMPTS { get; set; }
+        public long dataSent { get; set; }
+    }
+
+    /// <summary>
+    /// ok starts true: only the exception handlers set it false, so an attempt that throws nothing
+    /// counts as successful.
+    /// </summary>
+    public class webResponseStatus
+    {
+        public bool ok { get; set; } = true;
+        public bool isFatal { get; set; }
+        public string errorMsg { get; set; }
+        public int webExceptionStatus { get; set; }
+        public string webExceptionStatusDescription { get; set; }
+        public string extendedExceptionMsg { get; set; }
+        public int httpStatus { get; set; }
+        public string httpStatusDescription { get; set; }
+    }
 }
