@@ -1,4 +1,5 @@
 using System;
+using System.Windows.Forms;
 using ManagedAPINS.ManagedAPIRequests;
 using Newtonsoft.Json;
 
@@ -45,6 +46,11 @@ namespace ManagedAPINS
         public static string SendWebServiceRequest(string json)
         {
             return JsonConvert.SerializeObject(WebUtils.SendWebServiceRequest(JsonConvert.DeserializeObject<sendWebServiceRequest>(json)));
+        }
+
+        public static bool CheckAndFixHostFile()
+        {
+            return Troubleshooting.CheckAndFixHostFile(msg => MessageBox.Show(msg));
         }
     }
 }
