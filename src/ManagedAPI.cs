@@ -1,4 +1,6 @@
 using System;
+using System.Drawing;
+using System.IO;
 using System.Windows.Forms;
 using ManagedAPINS.ManagedAPIRequests;
 using Newtonsoft.Json;
@@ -51,6 +53,59 @@ namespace ManagedAPINS
         public static bool CheckAndFixHostFile()
         {
             return Troubleshooting.CheckAndFixHostFile(msg => MessageBox.Show(msg));
+        }
+
+        public static string getFreeDiskSpace(string path)
+        {
+            DriveInfo drive = new DriveInfo(path);
+            return JsonConvert.SerializeObject(new ManagedAPIResponses.getFreeDiskSpace { drive = drive.Name, space = drive.AvailableFreeSpace });
+        }
+
+        public static string getUUID()
+        {
+            return JsonConvert.SerializeObject(new ManagedAPIResponses.getUUID { uuid = Guid.NewGuid().ToString() });
+        }
+
+        public static string getBelroroDownloadDefaultRoot()
+        {
+            string pictures = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
+            return JsonConvert.SerializeObject(new ManagedAPIResponses.getBelroroDownloadDefaultRoot { default_root_path = Path.Combine(pictures, "Belroro") });
+        }
+
+        public static string getLastWriteTime(string path)
+        {
+            return JsonConvert.SerializeObject(new ManagedAPIResponses.getLastWriteTime { last_write_time = File.GetLastWriteTimeUtc(path).ToString("o") });
+        }
+
+        public static string getCreatedTime(string path)
+        {
+            return JsonConvert.SerializeObject(new ManagedAPIResponses.getCreatedTime { created_time = File.GetCreationTimeUtc(path).ToString("o") });
+        }
+
+        public static string exist(string path)
+        {
+            return JsonConvert.SerializeObject(new ManagedAPIResponses.exist { is_exist = File.Exists(path) || Directory.Exists(path) });
+        }
+
+        public static string getFilesFromDirectory(string dir)
+        {
+            return JsonConvert.SerializeObject(new ManagedAPIResponses.getFilesFromDirectory { files_in_dir = Directory.GetFiles(Path.GetFullPath(dir)) });
+        }
+
+        /// <summary>
+        /// Opens a multi-select file dialog owned by a form at (x, y) and returns the request with
+        /// the chosen files and canceled set.
+        /// </summary>
+        public static string getSelectedFilenames(string json)
+        {
+            ManagedAPIResponses.getSelectedFilenames request = JsonConvert.DeserializeObject<ManagedAPIResponses.getSelectedFilenames>(json);
+            using (Form owner = new Form { StartPosition = FormStartPosition.Manual, Location = new Point((int)request.x, (int)request.y) })
+            using (OpenFileDialog dialog = new OpenFileDialog { Multiselect = true })
+            {
+                request.canceled = dialog.ShowDialog(owner) != DialogResult.OK;
+                request.selected_files = request.canceled ? new string[0] : dialog.FileNames;
+            }
+            return JsonConvert.SerializeObject(request);
         }
     }
 }
