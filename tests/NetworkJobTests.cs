@@ -94,16 +94,18 @@ namespace ManagedAPINS.Tests
                 .Sum(m => Regex.Matches(m.Value, "<Block>").Count);
         }
 
-        [Fact]
-        public void SmallFileGoesUpInOnePut()
+        [Theory]
+        [InlineData(10 * 1024, 0)]
+        [InlineData(200 * 1024, 1)]
+        public void SmallFileOrOtherProviderGoesUpInOnePut(int length, int provider)
         {
-            string file = MakeFile("small.bin", 10 * 1024);
+            string file = MakeFile("one-put.bin", length);
 
-            networkActionStatus status = Upload(file, BlobUrl("small.bin", sas), 0);
+            networkActionStatus status = Upload(file, BlobUrl("one-put.bin", sas), provider);
 
             Assert.True(status.ok);
-            Assert.Equal(File.ReadAllBytes(file), new WebClient().DownloadData(BlobUrl("small.bin", sas)));
-            Assert.Equal(0, CommittedBlocks("small.bin"));
+            Assert.Equal(File.ReadAllBytes(file), new WebClient().DownloadData(BlobUrl("one-put.bin", sas)));
+            Assert.Equal(0, CommittedBlocks("one-put.bin"));
         }
 
         [Fact]
@@ -118,18 +120,6 @@ namespace ManagedAPINS.Tests
             Assert.Equal(File.ReadAllBytes(file), wc.DownloadData(BlobUrl("large.bin", sas)));
             Assert.Equal("image/jpeg", wc.ResponseHeaders["Content-Type"]);
             Assert.Equal(4, CommittedBlocks("large.bin"));
-        }
-
-        [Fact]
-        public void OtherProvidersGetOnePutEvenForALargeFile()
-        {
-            string file = MakeFile("other.bin", 200 * 1024);
-
-            networkActionStatus status = Upload(file, BlobUrl("other.bin", sas), 1);
-
-            Assert.True(status.ok);
-            Assert.Equal(File.ReadAllBytes(file), new WebClient().DownloadData(BlobUrl("other.bin", sas)));
-            Assert.Equal(0, CommittedBlocks("other.bin"));
         }
 
         [Fact]
