@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -37,17 +38,16 @@ namespace ManagedAPINS
 
         private static string RunWithAdmin(string hostfile)
         {
-            // Starts as the success text, so a process that starts and exits is reported as fixed
-            // whatever its exit code.
+            // Starts as the success text; a process that exits with an error code is reported as
+            // failed below.
             string result = hostFileFixed;
 
-            // The batch file is looked up in the current working directory, not next to the
-            // executable.
-            string arg = " \"" + Directory.GetCurrentDirectory() + "\\appendLineToHost.bat\" ";
+            // The batch file is the one next to the executable, not one in the working directory.
+            string arg = " \"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "appendLineToHost.bat") + "\" ";
 
             ProcessStartInfo proc = new ProcessStartInfo();
             proc.CreateNoWindow = false;
-            proc.FileName = "cmd.exe";
+            proc.FileName = Path.Combine(Environment.SystemDirectory, "cmd.exe");
             // The "runas" verb raises a UAC prompt; declining it makes Start throw, and that is
             // handled below.
             proc.Verb = "runas";
@@ -55,16 +55,22 @@ namespace ManagedAPINS
             proc.WorkingDirectory = Directory.GetCurrentDirectory();
             try
             {
-                Process p = new Process();
-                p.StartInfo = proc;
-                p.Start();
-                p.WaitForExit();
+                using (Process p = new Process())
+                {
+                    p.StartInfo = proc;
+                    p.Start();
+                    p.WaitForExit();
+                    if (p.ExitCode != 0)
+                    {
+                        result = makeFailedMessage("[AppendToHost] exit code " + p.ExitCode.ToString());
+                    }
+                }
             }
             catch (Exception ex)
             {
-                // Matches the exception text exactly, so this branch depends on the message
-                // wording of the running system.
-                if (ex.Message == "The operation was canceled by the user")
+                // 1223 is ERROR_CANCELLED, the code of a declined elevation prompt in any display
+                // language.
+                if ((ex as Win32Exception)?.NativeErrorCode == 1223)
                 {
                     result = makeFailedMessage(Troubleshooting.canceled);
                 }
@@ -122,7 +128,7 @@ namespace ManagedAPINS
                 // a commented one is ignored.
                 string foundLine = File.
                     ReadAllLines(GetHostPath()).
-                    FirstOrDefault(line => line.Trim().Contains(clientlocal));
+                    FirstOrDefault(line => line.Replace('\t', ' ').Trim().Contains(clientlocal));
 
                 if (foundLine != null && !ifCommented(foundLine))
                 {
@@ -147,8 +153,8 @@ namespace ManagedAPINS
         }
 
         /// <summary>
-        /// Reports progress through the callback and returns true only when the elevated fix was
-        /// attempted without throwing.
+        /// Reports progress through the callback and returns true only when the elevated fix ran
+        /// and succeeded.
         /// </summary>
         public static bool CheckAndFixHostFile(Action<string> a)
         {
@@ -171,7 +177,7 @@ namespace ManagedAPINS
                     try
                     {
                         actionMsg = RunWithAdmin(path);
-                        badHostFile = true;
+                        badHostFile = (actionMsg == hostFileFixed);
                     }
                     catch (Exception ex)
                     {

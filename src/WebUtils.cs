@@ -127,7 +127,7 @@ namespace ManagedAPINS
             }
             // Headers are set again on every attempt because a WebClient clears its request
             // headers after each request.
-            return net_retry_func("azureDotNet", url, num_of_retries, uploadSettings.blobRetryDelaySec, () =>
+            webResponseStatus response = net_retry_func("azureDotNet", url, num_of_retries, uploadSettings.blobRetryDelaySec, () =>
             {
                 if (headers != null)
                 {
@@ -161,15 +161,15 @@ namespace ManagedAPINS
                 ManagedAPI.SetIconState(ManagedAPIRequests.enumIconState.Executing, "", true);
 
                 WebHeaderCollection headersResponse = wc.ResponseHeaders;
-
-                // A client passed in by the caller is reused across blocks and disposed by the
-                // caller.
-                if (_wc == null)
-                {
-                    wc.Dispose();
-                }
                 return "";
             }).response;
+            // A client passed in by the caller is reused across blocks and disposed by the
+            // caller.
+            if (_wc == null)
+            {
+                wc.Dispose();
+            }
+            return response;
         }
 
         /// <summary>
@@ -300,10 +300,11 @@ namespace ManagedAPINS
         {
             return net_retry_func("HttpUpload", request.upload_url, uploadSettings.MAX_ATTEMPTS_CONST, uploadSettings.wsRetryDelaySec, () =>
             {
-                ExtendedWebClient wc = new ExtendedWebClient(uploadSettings.withProxy);
-                byte[] res = wc.UploadFile(request.upload_url, request.file_path);
-                wc.Dispose();
-                return Encoding.UTF8.GetString(res);
+                using (ExtendedWebClient wc = new ExtendedWebClient(uploadSettings.withProxy))
+                {
+                    byte[] res = wc.UploadFile(request.upload_url, request.file_path);
+                    return Encoding.UTF8.GetString(res);
+                }
             });
         }
 
@@ -311,10 +312,11 @@ namespace ManagedAPINS
         {
             return net_retry_func("DownloadFile", request.download_url, uploadSettings.MAX_ATTEMPTS_CONST, uploadSettings.wsRetryDelaySec, () =>
             {
-                ExtendedWebClient wc = new ExtendedWebClient(uploadSettings.withProxy);
-                wc.DownloadFile(request.download_url, request.file_path);
-                wc.Dispose();
-                return "";
+                using (ExtendedWebClient wc = new ExtendedWebClient(uploadSettings.withProxy))
+                {
+                    wc.DownloadFile(request.download_url, request.file_path);
+                    return "";
+                }
             });
         }
 
@@ -385,7 +387,7 @@ namespace ManagedAPINS
                 }
                 // Bytes read per batch, which is one chunk per parallel client.
                 int chunk = CHUNK_LEN * NUM_CHUNKS;
-                if (fs.Length / uploadSettings.CHUNK_LEN < NUM_CHUNKS)
+                if (fs.Length / CHUNK_LEN < NUM_CHUNKS)
                 {
                     // For a short file the batch becomes the whole file; for example, 10 MB with 4
                     // MB chunks gives 3 blocks of 3495254 bytes.
@@ -451,11 +453,10 @@ namespace ManagedAPINS
                 ManagedAPI.log_native("INFO", ">>> AzureUploadMultiChunk problem blocks: " + request.upload_url + ":" + n.ToString() + " attempt # " + (i).ToString());
                 for (int k = 0; k < problems.Count;)
                 {
-                    // Resends the failed blocks in groups of at most NUM_CHUNKS to match the
-                    // number of client slots.
-                    List<Block> _pr = problems.GetRange(k, k + uploadSettings.NUM_CHUNKS < problems.Count ? uploadSettings.NUM_CHUNKS : problems.Count - k);
+                    // Resends the failed blocks in groups of at most one block per client slot.
+                    List<Block> _pr = problems.GetRange(k, k + wcs.Count < problems.Count ? wcs.Count : problems.Count - k);
                     sendNChunks(wcs, request.upload_url, _pr, uploadSettings.MAX_ATTEMPTS_CONST);
-                    k += uploadSettings.NUM_CHUNKS;
+                    k += wcs.Count;
                 }
                 problems = blocks.Where(b => !b.response.ok).ToList();
                 // Each round that lowers the failure count adds one more round, so retries go on
@@ -494,10 +495,17 @@ namespace ManagedAPINS
                 }
                 else
                 {
-                    res = UploadString(
-                        new ExtendedWebClient(uploadSettings.withProxy),
-                        uploadSettings.withProxy,
-                        url, l, uploadSettings.MAX_ATTEMPTS_CONST);
+                    using (ExtendedWebClient wc = new ExtendedWebClient(uploadSettings.withProxy))
+                    {
+                        if (ctypeHeader != null)
+                        {
+                            wc.Headers["x-ms-blob-content-type"] = ctypeHeader.value;
+                        }
+                        res = UploadString(
+                            wc,
+                            uploadSettings.withProxy,
+                            url, l, uploadSettings.MAX_ATTEMPTS_CONST);
+                    }
                 }
                 success.ok = res.ok;
                 success.response = res;

@@ -4,7 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using ManagedAPINS.ManagedAPIRequests;
 using ManagedAPINS.ManagedAPIResponses;
 using Newtonsoft.Json;
@@ -32,17 +34,7 @@ namespace ManagedAPINS.Tests
         {
             Directory.CreateDirectory(folder);
             ManagedAPI.iconStateCallback = (state, msg, b) => iconStates.Enqueue(state);
-            ManagedAPI.setGlobalUploadParameters(JsonConvert.SerializeObject(new globalUploadParameters
-            {
-                CHUNK_LEN = 64,
-                BLOCKS_ALWAYS_FROM_SIZE = 128,
-                CHUNK_LEN_BLOCKS_ALWAYS = 32,
-                NUM_CHUNKS = 2,
-                NUM_CHUNKS_BLOCKS_ALWAYS = 2,
-                MAX_ATTEMPTS_CONST = 3,
-                useBlocks = true,
-                same_socket_per_file = true
-            }));
+            SetUploadParameters(settings => { });
             try
             {
                 new WebClient().UploadString(blobEndpoint + "?restype=container&" + sas, "PUT", "");
@@ -55,7 +47,25 @@ namespace ManagedAPINS.Tests
         public void Dispose()
         {
             ManagedAPI.iconStateCallback = null;
+            ManagedAPI.logCallback = null;
             Directory.Delete(folder, true);
+        }
+
+        private static void SetUploadParameters(Action<globalUploadParameters> change)
+        {
+            globalUploadParameters settings = new globalUploadParameters
+            {
+                CHUNK_LEN = 64,
+                BLOCKS_ALWAYS_FROM_SIZE = 128,
+                CHUNK_LEN_BLOCKS_ALWAYS = 32,
+                NUM_CHUNKS = 2,
+                NUM_CHUNKS_BLOCKS_ALWAYS = 2,
+                MAX_ATTEMPTS_CONST = 3,
+                useBlocks = true,
+                same_socket_per_file = true
+            };
+            change(settings);
+            ManagedAPI.setGlobalUploadParameters(JsonConvert.SerializeObject(settings));
         }
 
         private string MakeFile(string name, int length)
@@ -108,9 +118,12 @@ namespace ManagedAPINS.Tests
             Assert.Equal(0, CommittedBlocks("one-put.bin"));
         }
 
-        [Fact]
-        public void LargeFileGoesUpInBlocksWithItsContentType()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void LargeFileGoesUpInBlocksWithItsContentType(bool sameSocketPerFile)
         {
+            SetUploadParameters(settings => settings.same_socket_per_file = sameSocketPerFile);
             string file = MakeFile("large.bin", 200 * 1024);
 
             networkActionStatus status = Upload(file, BlobUrl("large.bin", sas), 0);
@@ -120,6 +133,79 @@ namespace ManagedAPINS.Tests
             Assert.Equal(File.ReadAllBytes(file), wc.DownloadData(BlobUrl("large.bin", sas)));
             Assert.Equal("image/jpeg", wc.ResponseHeaders["Content-Type"]);
             Assert.Equal(4, CommittedBlocks("large.bin"));
+        }
+
+        /// <summary>
+        /// A blob endpoint that drops the connection on the first PUT of each block and answers 201
+        /// to everything else, counting the requests by their query.
+        /// </summary>
+        private static void ServeFlakyBlocks(TcpListener listener, ConcurrentDictionary<string, int> puts)
+        {
+            while (true)
+            {
+                TcpClient client;
+                try
+                {
+                    client = listener.AcceptTcpClient();
+                }
+                catch (SocketException)
+                {
+                    return;
+                }
+                Task.Run(() =>
+                {
+                    using (client)
+                    {
+                        StreamReader reader = new StreamReader(client.GetStream(), Encoding.GetEncoding("iso-8859-1"));
+                        string query = reader.ReadLine().Split(' ')[1];
+                        int length = 0;
+                        for (string line = reader.ReadLine(); line != ""; line = reader.ReadLine())
+                        {
+                            if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
+                                length = int.Parse(line.Substring(15));
+                            else if (line.StartsWith("Expect:", StringComparison.OrdinalIgnoreCase))
+                                client.GetStream().Write(Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n"), 0, 25);
+                        }
+                        reader.ReadBlock(new char[length], 0, length);
+                        if (puts.AddOrUpdate(query, 1, (key, n) => n + 1) == 1 && query.Contains("comp=block&"))
+                            return;
+                        byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 201 Created\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                        client.GetStream().Write(reply, 0, reply.Length);
+                    }
+                });
+            }
+        }
+
+        [Fact]
+        public void FailedBlocksAreAllResentInTheNextRound()
+        {
+            SetUploadParameters(settings =>
+            {
+                settings.useBlocks = false;
+                settings.NUM_CHUNKS = 4;
+                settings.MAX_ATTEMPTS_CONST = 1;
+            });
+            ConcurrentQueue<string> logs = new ConcurrentQueue<string>();
+            ManagedAPI.logCallback = (level, line) => logs.Enqueue(line);
+            ConcurrentDictionary<string, int> puts = new ConcurrentDictionary<string, int>();
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task.Run(() => ServeFlakyBlocks(listener, puts));
+
+            networkActionStatus status;
+            try
+            {
+                string url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/flaky.bin?sig=x";
+                status = Upload(MakeFile("flaky.bin", 200 * 1024), url, 0);
+            }
+            finally
+            {
+                listener.Stop();
+            }
+
+            Assert.True(status.ok);
+            Assert.Equal(7, puts.Count(p => p.Key.Contains("comp=block&") && p.Value == 2));
+            Assert.Single(logs, line => line.Contains("problem blocks"));
         }
 
         [Fact]

@@ -7,7 +7,7 @@ namespace ManagedAPINS.Tests
 {
     /// <summary>
     /// The hosts check in a folder laid out as <root>/System32/drivers/etc, which is the working
-    /// directory and holds hosts and appendLineToHost.bat; stubs/cmd.exe runs the batch file.
+    /// directory and holds hosts; stubs/cmd.exe runs the appendLineToHost.bat of the build output.
     /// </summary>
     public class TroubleshootingTests : IDisposable
     {
@@ -25,9 +25,7 @@ namespace ManagedAPINS.Tests
             string etc = Path.Combine(root, "System32", "drivers", "etc");
             Directory.CreateDirectory(etc);
             hosts = Path.Combine(etc, "hosts");
-            string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
-            File.Copy(Path.Combine(baseDirectory, "appendLineToHost.bat"), Path.Combine(etc, "appendLineToHost.bat"));
-            string stubs = Path.GetFullPath(Path.Combine(baseDirectory, "..", "..", "..", "..", "stubs"));
+            string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs"));
             Directory.SetCurrentDirectory(etc);
             Environment.SetEnvironmentVariable("SystemRoot", root);
             Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + savedPath);
