@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Text;
 using System.Windows.Forms;
 
 namespace ManagedAPINS
@@ -192,7 +191,6 @@ namespace ManagedAPINS
 
         private static string IPAddress(string server)
         {
-            ASCIIEncoding encoder = new ASCIIEncoding();
             try
             {
                 System.Net.IPAddress[] serverAddresses = Dns.GetHostEntry(server).AddressList;

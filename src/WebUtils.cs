@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.Eventing.Reader;
 using System.Diagnostics;
 using System.Linq;
 using System.Net;
@@ -159,8 +158,6 @@ namespace ManagedAPINS
                 }
 
                 ManagedAPI.SetIconState(ManagedAPIRequests.enumIconState.Executing, "", true);
-
-                WebHeaderCollection headersResponse = wc.ResponseHeaders;
                 return "";
             }).response;
             // A client passed in by the caller is reused across blocks and disposed by the
@@ -189,8 +186,7 @@ namespace ManagedAPINS
                     int ind = i;
                     Task k = new Task(() =>
                     {
-                        string _url = url;
-                        _url = _url + "&comp=block&blockid=" + blocks[ind].id;
+                        string _url = url + "&comp=block&blockid=" + blocks[ind].id;
                         ManagedAPI.log_native("DEBUG", ">>> sendNChunks(2 Net): " + _url);
                         // Each task writes only its own block's response, so the tasks share no
                         // writable state.
@@ -391,7 +387,7 @@ namespace ManagedAPINS
                 {
                     // For a short file the batch becomes the whole file; for example, 10 MB with 4
                     // MB chunks gives 3 blocks of 3495254 bytes.
-                    NUM_CHUNKS = (int)Math.Ceiling(((double)fs.Length / (double)(CHUNK_LEN)));
+                    NUM_CHUNKS = (int)Math.Ceiling((double)fs.Length / CHUNK_LEN);
                     chunk = ((int)fs.Length);
                     CHUNK_LEN = (int)Math.Ceiling((double)chunk / NUM_CHUNKS);
                 }
@@ -634,10 +630,9 @@ namespace ManagedAPINS
                         (thisAttemptResponse.httpStatusDescription == BAD_CMD5_AZURE)
                         )
                     {
-                        int retry_num1 = retry_num + 1;
                         // A checksum mismatch on the second attempt starts the client with
                         // "bad_cmd5" and ends this process.
-                        if ((retry_num + 1) > 2)
+                        if (retry_num + 1 > 2)
                         {
                             Process.Start("c:\\Program Files\\pic-time\\PCPClientNG.exe", "bad_cmd5");
                             Application.Exit();
@@ -645,7 +640,7 @@ namespace ManagedAPINS
                         }
                         // Raising the limit by one allows exactly one more attempt after a
                         // checksum mismatch.
-                        return retry_num1;
+                        return retry_num + 1;
                     }
                     break;
                 case WebExceptionStatus.TrustFailure:
