@@ -85,7 +85,7 @@ namespace ManagedAPINS
         private static string GetHostPath()
         {
             OperatingSystem os = Environment.OSVersion;
-            const string propertyPath = "hosts";
+            const string hostsFileName = "hosts";
             if (os.Platform == PlatformID.Win32NT)
             {
                 // On NT platforms the hosts file sits under system32\drivers\etc of the Windows
@@ -93,7 +93,7 @@ namespace ManagedAPINS
                 return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "system32\\drivers\\etc\\hosts");
             }
 
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), propertyPath);
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), hostsFileName);
         }
 
         /// <summary>

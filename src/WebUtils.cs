@@ -659,11 +659,10 @@ namespace ManagedAPINS
         }
 
         public static void printNetStatusMsg(string caller, int num,
-            webResponseStatus responseTotal, int MAX_ATTEMPTS)
+            webResponseStatus thisAttemptResponse, int MAX_ATTEMPTS)
         {
             string l = caller;
-            webResponseStatus thisAttemptResponse = responseTotal;
-            if (responseTotal.ok)
+            if (thisAttemptResponse.ok)
             {
                 printNetSuccessStatusMsg(caller, num, MAX_ATTEMPTS);
                 return;
