@@ -14,7 +14,6 @@ namespace ManagedAPINS
     /// </summary>
     class Troubleshooting
     {
-        // fields
         private const string clientlocal = " clientlocal.uploader.example";
 
         private static string looksOK = "No problem with host file was found."
@@ -32,8 +31,6 @@ namespace ManagedAPINS
         private static string readonlyMsg = "Problem was found but host file [C:\\Windows\\System32\\drivers\\etc\\host] is read-only. "
                                             + Environment.NewLine
                                             + "Please make it writable and run Troubleshooting once again.";
-
-        // methods
 
         private static string RunWithAdmin(string hostfile)
         {

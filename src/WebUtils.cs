@@ -17,7 +17,6 @@ namespace ManagedAPINS
 {
     public class WebUtils
     {
-        // nested classes
         private enum enumCloudProvider
         {
             azure = 0,
@@ -38,13 +37,11 @@ namespace ManagedAPINS
             public List<Block> blocks = new List<Block>();
         }
 
-        // fields
         public static uploadHeader[] faked_headers = null;
         private static ManagedAPIRequests.globalUploadParameters uploadSettings = null;
 
         private static string BAD_CMD5_AZURE = "The MD5 value specified in the request did not match with the MD5 value calculated by the server.";
 
-        // methods
         public static void setGlobalUploadParameters(ManagedAPIRequests.globalUploadParameters _uploadSettings)
         {
             // The settings object is changed in place, so calling this twice multiplies the sizes
