@@ -157,6 +157,7 @@ namespace ManagedAPINS.Tests
                     using (client)
                     {
                         StreamReader reader = new StreamReader(client.GetStream(), Encoding.GetEncoding("iso-8859-1"));
+                        byte[] proceed = Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n");
                         string query = reader.ReadLine().Split(' ')[1];
                         int length = 0;
                         for (string line = reader.ReadLine(); line != ""; line = reader.ReadLine())
@@ -164,7 +165,7 @@ namespace ManagedAPINS.Tests
                             if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
                                 length = int.Parse(line.Substring(15));
                             else if (line.StartsWith("Expect:", StringComparison.OrdinalIgnoreCase))
-                                client.GetStream().Write(Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n"), 0, 25);
+                                client.GetStream().Write(proceed, 0, proceed.Length);
                         }
                         reader.ReadBlock(new char[length], 0, length);
                         if (puts.AddOrUpdate(query, 1, (key, n) => n + 1) == 1 && query.Contains("comp=block&"))
